@@ -11,7 +11,7 @@ public class LogViewer
     private readonly ListBox _listBoxLogs;
     private readonly TextBox _textBoxLogContents;
     private FileSystemWatcher _fileWatcher;
-    private readonly string _logsDirectory = @".\ModbusAPIWeb\logs";
+    private readonly string _logsDirectory = Path.Combine(".", "ModbusAPIWeb", "logs");
     private string _currentLogFile;
 
     public LogViewer(ListBox listBoxLogs, TextBox textBoxLogContents)

@@ -153,6 +153,10 @@ public class WebAppManager
         }
 
         var token = cts.Token;
+        lock (_lock)
+        {
+            _activeSites.Add(siteConfig.SiteName);
+        }
 
         using (var serverManager = new ServerManager())
         {
