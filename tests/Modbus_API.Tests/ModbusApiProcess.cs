@@ -98,8 +98,9 @@ public sealed class ModbusApiProcess : IDisposable
 
     public void Dispose()
     {
-        _processes.ForEach(process => process.Kill(true));
+        _processes.ForEach(process => { process.Kill(true); process.WaitForExit(); });
         _client.Dispose();
+        Directory.Delete(Folder, true);
     }
 
     private void Start(string fileName, string arguments)
