@@ -51,6 +51,7 @@ namespace Microsoft.Web.Administration
 
         public void CommitChanges()
         {
+            var storedStates = StoredStates();
             var root = new XElement("applicationHost",
                 Sites.Select(site => new XElement("site",
                     new XAttribute("name", site.Name),
@@ -60,7 +61,7 @@ namespace Microsoft.Web.Administration
                     new XAttribute("applicationPool", site.ApplicationDefaults.ApplicationPoolName ?? ""),
                     // A site keeps the state the file gives it; a new one starts when it starts
                     // automatically.
-                    new XAttribute("state", StoredState(site.Name) ?? (site.ServerAutoStart ? ObjectState.Started : ObjectState.Stopped)))),
+                    new XAttribute("state", storedStates.TryGetValue(site.Name, out var state) ? state : (site.ServerAutoStart ? ObjectState.Started : ObjectState.Stopped)))),
                 ApplicationPools.Select(pool => new XElement("applicationPool",
                     new XAttribute("name", pool.Name),
                     new XAttribute("managedRuntimeVersion", pool.ManagedRuntimeVersion ?? ""),
@@ -85,11 +86,13 @@ namespace Microsoft.Web.Administration
         {
         }
 
-        internal static ObjectState? StoredState(string siteName)
-        {
-            var state = (string)Load()?.Elements("site").FirstOrDefault(site => (string)site.Attribute("name") == siteName)?.Attribute("state");
-            return state == null ? (ObjectState?)null : (ObjectState)Enum.Parse(typeof(ObjectState), state);
-        }
+        /// <summary>
+        /// The state of each site that the file gives one, as the file stands now.
+        /// </summary>
+        internal static Dictionary<string, ObjectState> StoredStates() =>
+            (Load()?.Elements("site") ?? Enumerable.Empty<XElement>())
+                .Where(site => site.Attribute("state") != null)
+                .ToDictionary(site => (string)site.Attribute("name"), site => (ObjectState)Enum.Parse(typeof(ObjectState), (string)site.Attribute("state")));
 
         private static XElement Load() => File.Exists(ConfigFile) ? XDocument.Load(ConfigFile).Root : null;
     }
@@ -160,7 +163,7 @@ namespace Microsoft.Web.Administration
         /// </summary>
         public Dictionary<string, Application> Applications => new Dictionary<string, Application> { ["/"] = ApplicationDefaults };
 
-        public ObjectState State => ServerManager.StoredState(Name) ?? ObjectState.Stopped;
+        public ObjectState State => ServerManager.StoredStates().TryGetValue(Name, out var state) ? state : ObjectState.Stopped;
     }
 
     public class Binding
