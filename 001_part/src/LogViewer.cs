@@ -26,6 +26,12 @@ public class LogViewer
 
     public void LoadAvailableLogs()
     {
+        // Until the service has logged once there is no folder, and so no month to list.
+        if (!Directory.Exists(_logsDirectory))
+        {
+            return;
+        }
+
         // Only names with exactly six digits after the prefix are kept, so the later year and
         // month split always has digits to read; descending order puts the newest month first.
         List<string> logFiles = Directory.GetFiles(_logsDirectory, "ModbusAPI_logs*.txt")
@@ -126,7 +132,7 @@ public class LogViewer
                 using var reader = new StreamReader(fs);
                 return reader.ReadToEnd();
             }
-            catch (IOException) when (i < maxRetries - 1)
+            catch (IOException)
             {
                 Thread.Sleep(delayMs);
             }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using System.IO;
@@ -12,13 +13,14 @@ public class WebAppManager
 {
     private readonly DataGridView _dataGrid;
     /// <summary>
-    /// Read from the monitoring threads while the UI thread adds and removes entries.
+    /// Read from the monitoring threads while the UI thread adds and removes entries, so both go
+    /// through _lock.
     /// </summary>
     public List<SiteConfig> _sitesToMonitor;
     private readonly HashSet<string> _activeSites = new HashSet<string>();
     private readonly string configFilePath = "sites.txt";
     private const int poolCheckIntervalSeconds = 10;
-    private readonly Dictionary<string, CancellationTokenSource> _cancellationTokens = new Dictionary<string, CancellationTokenSource>();
+    private readonly ConcurrentDictionary<string, CancellationTokenSource> _cancellationTokens = new ConcurrentDictionary<string, CancellationTokenSource>();
     private readonly object _lock = new object();
 
     public WebAppManager(DataGridView dataGrid)
@@ -49,27 +51,28 @@ public class WebAppManager
             }
 
             var lines = File.ReadAllLines(configFilePath);
-            _sitesToMonitor.Clear();
-
-            foreach (var line in lines)
+            lock (_lock)
             {
-                var config = line.Split(',');
-                // Lines with fewer than three fields are skipped; a non-numeric port throws and
-                // stops loading of the remaining lines.
-                if (config.Length >= 3)
+                _sitesToMonitor.Clear();
+
+                foreach (var line in lines)
                 {
-                    var siteName = config[0];
-                    var physicalPath = config[1];
-                    var port = int.Parse(config[2]);
-
-                    var siteConfig = new SiteConfig
+                    var config = line.Split(',');
+                    // Lines with fewer than three fields or a non-numeric port are skipped.
+                    if (config.Length >= 3 && int.TryParse(config[2], out var port))
                     {
-                        SiteName = siteName,
-                        PhysicalPath = physicalPath,
-                        Port = port
-                    };
+                        var siteName = config[0];
+                        var physicalPath = config[1];
 
-                    _sitesToMonitor.Add(siteConfig);
+                        var siteConfig = new SiteConfig
+                        {
+                            SiteName = siteName,
+                            PhysicalPath = physicalPath,
+                            Port = port
+                        };
+
+                        _sitesToMonitor.Add(siteConfig);
+                    }
                 }
             }
 
@@ -77,7 +80,12 @@ public class WebAppManager
             {
                 var cts = new CancellationTokenSource();
                 // The token must be stored before queueing, because MonitorSiteState returns at
-                // once when no token is found for the site.
+                // once when no token is found for the site. The monitor of an earlier load is
+                // cancelled, so each site has one.
+                if (_cancellationTokens.TryGetValue(siteConfig.SiteName, out var previous))
+                {
+                    previous.Cancel();
+                }
                 _cancellationTokens[siteConfig.SiteName] = cts;
                 ThreadPool.QueueUserWorkItem(MonitorSiteState, siteConfig);
             }
@@ -92,10 +100,6 @@ public class WebAppManager
     {
         try
         {
-            // Folder rights are granted before the name and port checks, so they remain even when
-            // creation is refused.
-            AddIISUsersPermissions(siteConfig.PhysicalPath);
-
             using (var serverManager = new ServerManager())
             {
                 var existingSite = serverManager.Sites[siteConfig.SiteName];
@@ -108,6 +112,9 @@ public class WebAppManager
                 {
                     return false;
                 }
+
+                // Folder rights are granted only once the name and port checks have passed.
+                AddIISUsersPermissions(siteConfig.PhysicalPath);
 
                 // The pool takes the site name, which is how the site is bound to it below.
                 var appPool = serverManager.ApplicationPools.Add(siteConfig.SiteName);
@@ -214,7 +221,12 @@ public class WebAppManager
 
         // A site dropped from the list while its poll was running has its row removed instead of
         // updated.
-        if (!_sitesToMonitor.Any(site => site.SiteName == siteName))
+        bool monitored;
+        lock (_lock)
+        {
+            monitored = _sitesToMonitor.Any(site => site.SiteName == siteName);
+        }
+        if (!monitored)
         {
             _dataGrid.Invoke(() =>
             {
@@ -264,9 +276,11 @@ public class WebAppManager
     private bool IsPortInUse(int port)
     {
         // Every binding of every site is checked, whether or not it is running.
-        foreach (var site in new ServerManager().Sites)
+        using var serverManager = new ServerManager();
+        foreach (var site in serverManager.Sites)
         {
-            if (site.Bindings.Any(binding => binding.EndPoint.Port == port))
+            // Bindings other than http and https have no endpoint.
+            if (site.Bindings.Any(binding => binding.EndPoint?.Port == port))
             {
                 MessageBox.Show($"Port {port} is already in use by another website: {site.Name}.");
                 return true;
@@ -349,12 +363,15 @@ public class WebAppManager
         _dataGrid.Invoke(() =>
         {
             _dataGrid.Rows.Clear();
-            foreach (var site in _sitesToMonitor)
+            lock (_lock)
             {
-                // Status here comes from _activeSites, not from the server; rows get no port until
-                // the next poll.
-                var status = _activeSites.Contains(site.SiteName) ? "Running" : "Stopped";
-                _dataGrid.Rows.Add(site.SiteName, status);
+                foreach (var site in _sitesToMonitor)
+                {
+                    // Status here comes from _activeSites, not from the server; rows get no port
+                    // until the next poll.
+                    var status = _activeSites.Contains(site.SiteName) ? "Running" : "Stopped";
+                    _dataGrid.Rows.Add(site.SiteName, status);
+                }
             }
         });
     }
@@ -384,13 +401,16 @@ public class WebAppManager
                 // Cancelling stops the polling loop at its next check; its finally block clears
                 // the site from _activeSites.
                 cts.Cancel();
-                _cancellationTokens.Remove(siteName);
+                _cancellationTokens.TryRemove(siteName, out _);
             }
 
             var siteToRemove = _sitesToMonitor.FirstOrDefault(site => site.SiteName == siteName);
             if (siteToRemove != null)
             {
-                _sitesToMonitor.Remove(siteToRemove);
+                lock (_lock)
+                {
+                    _sitesToMonitor.Remove(siteToRemove);
+                }
             }
         }
         catch (Exception ex)

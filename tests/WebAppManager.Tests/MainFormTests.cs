@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Web.Administration;
@@ -10,9 +11,10 @@ using Xunit;
 
 /// <summary>
 /// Each test runs the real main form on its own UI thread, in a new working folder that holds
-/// sites.txt, the IIS stand-in's file and ModbusAPIWeb/logs.
+/// sites.txt, the IIS stand-in's file and ModbusAPIWeb/logs. The form is hidden afterwards, as
+/// Mono's drawing fails now and then when the windows of several threads draw at once.
 /// </summary>
-public class MainFormTests
+public class MainFormTests : IDisposable
 {
     private readonly string _folder = Path.Combine(Path.GetTempPath(), "WebAppManager.Tests", Guid.NewGuid().ToString());
     private MainForm _form;
@@ -32,6 +34,8 @@ public class MainFormTests
         }
         File.WriteAllLines("sites.txt", new[] { $"Alpha,{_folder},8081", $"Beta,{_folder},8082" });
     }
+
+    public void Dispose() => _form?.Invoke(new Action(_form.Hide));
 
     [Fact]
     public void MonitorsEachSiteOfSitesTxt()
@@ -64,6 +68,22 @@ public class MainFormTests
     }
 
     [Fact]
+    public void CreatingASiteUnderATakenNameIsRefusedBeforeTheFolderRightsStep()
+    {
+        StartForm();
+        WaitFor(() => Rows().Length == 2);
+
+        _form.BeginInvoke(new Action(() =>
+        {
+            Find<TextBox>("textSiteName").Text = "Alpha";
+            Find<TextBox>("textPhysicalPath").Text = _folder;
+            Find<Button>("buttonCreate").PerformClick();
+        }));
+
+        Assert.Equal("Site already exists.", CloseMessage());
+    }
+
+    [Fact]
     public void ShowsTheNewestLogAndFollowsTheSelectedOne()
     {
         string older = Path.Combine(_folder, "ModbusAPIWeb", "logs", "ModbusAPI_logs202611.txt");
@@ -79,6 +99,31 @@ public class MainFormTests
 
         File.AppendAllText(older, "written by the service\n");
         WaitFor(() => LogText() == "november\nwritten by the service\n");
+    }
+
+    [Fact]
+    public void ALogThatCannotBeReadGivesAMessageAndNoText()
+    {
+        string older = Path.Combine(_folder, "ModbusAPIWeb", "logs", "ModbusAPI_logs202611.txt");
+        File.WriteAllText(older, "november\n");
+        File.WriteAllText(Path.Combine(_folder, "ModbusAPIWeb", "logs", "ModbusAPI_logs202612.txt"), "december\n");
+        StartForm();
+
+        using (new FileStream(older, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+        {
+            _form.BeginInvoke(new Action(() => Find<ListBox>("listBoxLogs").SelectedIndex = 1));
+            Assert.Equal("Unable to read log file after multiple attempts.", CloseMessage());
+        }
+        WaitFor(() => LogText() == "");
+    }
+
+    [Fact]
+    public void StartsBeforeTheServiceHasLogged()
+    {
+        Directory.Delete(Path.Combine(_folder, "ModbusAPIWeb", "logs"));
+        StartForm();
+
+        Assert.Empty(OnUiThread(() => Find<ListBox>("listBoxLogs").Items.Cast<string>().ToArray()));
     }
 
     private void StartForm()
@@ -105,6 +150,22 @@ public class MainFormTests
         .Select(row => string.Join("|", row.Cells.Cast<DataGridViewCell>().Select(cell => cell.Value))).ToArray());
 
     private string LogText() => OnUiThread(() => Find<TextBox>("textBoxLogContents").Text);
+
+    /// <summary>
+    /// Waits for a message box and closes it, giving its text, which Mono's message box keeps in a
+    /// field of its own.
+    /// </summary>
+    private static string CloseMessage()
+    {
+        Form box = null;
+        WaitFor(() => (box = System.Windows.Forms.Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.GetType().Name == "MessageBoxForm")) != null);
+        return (string)box.Invoke(new Func<string>(() =>
+        {
+            var text = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
+            box.Close();
+            return text;
+        }));
+    }
 
     private static void WaitFor(Func<bool> condition)
     {
