@@ -10,12 +10,13 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
-/// Each test runs the real main form on its own UI thread, in a new working folder that holds
-/// sites.txt, the IIS stand-in's file and ModbusAPIWeb/logs. The form is hidden afterwards, as
-/// Mono's drawing fails now and then when the windows of several threads draw at once.
+/// Each test shows the real main form in a new working folder that holds sites.txt, the IIS
+/// stand-in's file and ModbusAPIWeb/logs, and hides it afterwards. All forms share one UI thread,
+/// as Mono's drawing fails now and then when windows of several threads draw at once.
 /// </summary>
 public class MainFormTests : IDisposable
 {
+    private static readonly Control UiThread = StartUiThread();
     private readonly string _folder = Path.Combine(Path.GetTempPath(), "WebAppManager.Tests", Guid.NewGuid().ToString());
     private MainForm _form;
 
@@ -126,17 +127,32 @@ public class MainFormTests : IDisposable
         Assert.Empty(OnUiThread(() => Find<ListBox>("listBoxLogs").Items.Cast<string>().ToArray()));
     }
 
-    private void StartForm()
+    private static Control StartUiThread()
     {
-        var shown = new ManualResetEventSlim();
+        Control control = null;
+        var started = new ManualResetEventSlim();
         var thread = new Thread(() =>
         {
-            _form = new MainForm();
-            _form.Shown += (sender, e) => shown.Set();
-            System.Windows.Forms.Application.Run(_form);
+            control = new Control();
+            control.CreateControl();
+            started.Set();
+            System.Windows.Forms.Application.Run();
         }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
+        started.Wait();
+        return control;
+    }
+
+    private void StartForm()
+    {
+        var shown = new ManualResetEventSlim();
+        UiThread.BeginInvoke(new Action(() =>
+        {
+            _form = new MainForm();
+            _form.Shown += (sender, e) => shown.Set();
+            _form.Show();
+        }));
         Assert.True(shown.Wait(TimeSpan.FromSeconds(30)), "the form did not show");
     }
 
