@@ -87,10 +87,7 @@ public class MainFormTests : IDisposable
     [Fact]
     public void ShowsTheNewestLogAndFollowsTheSelectedOne()
     {
-        string older = Path.Combine(_folder, "ModbusAPIWeb", "logs", "ModbusAPI_logs202611.txt");
-        File.WriteAllText(older, "november\n");
-        File.WriteAllText(Path.Combine(_folder, "ModbusAPIWeb", "logs", "ModbusAPI_logs202612.txt"), "december\n");
-        StartForm();
+        string older = StartFormWithTwoMonthsOfLogs();
 
         Assert.Equal(new[] { "Logs of 2026-12", "Logs of 2026-11" }, OnUiThread(() => Find<ListBox>("listBoxLogs").Items.Cast<string>().ToArray()));
         Assert.Equal("december\n", LogText());
@@ -105,10 +102,7 @@ public class MainFormTests : IDisposable
     [Fact]
     public void ALogThatCannotBeReadGivesAMessageAndNoText()
     {
-        string older = Path.Combine(_folder, "ModbusAPIWeb", "logs", "ModbusAPI_logs202611.txt");
-        File.WriteAllText(older, "november\n");
-        File.WriteAllText(Path.Combine(_folder, "ModbusAPIWeb", "logs", "ModbusAPI_logs202612.txt"), "december\n");
-        StartForm();
+        string older = StartFormWithTwoMonthsOfLogs();
 
         using (new FileStream(older, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
         {
@@ -125,6 +119,18 @@ public class MainFormTests : IDisposable
         StartForm();
 
         Assert.Empty(OnUiThread(() => Find<ListBox>("listBoxLogs").Items.Cast<string>().ToArray()));
+    }
+
+    /// <summary>
+    /// Writes the logs of November and December 2026, starts the form and gives November's file.
+    /// </summary>
+    private string StartFormWithTwoMonthsOfLogs()
+    {
+        string older = Path.Combine(_folder, "ModbusAPIWeb", "logs", "ModbusAPI_logs202611.txt");
+        File.WriteAllText(older, "november\n");
+        File.WriteAllText(Path.Combine(_folder, "ModbusAPIWeb", "logs", "ModbusAPI_logs202612.txt"), "december\n");
+        StartForm();
+        return older;
     }
 
     private static Control StartUiThread()
