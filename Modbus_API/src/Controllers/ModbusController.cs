@@ -486,12 +486,8 @@ namespace Modbus_API.Controllers
             return Ok(new { message = "Holding registers written successfully." });
         }
 
-        /// <summary>
-        /// The route is WriteDoubleHoldingRegisters, and the method name spells it differently. The
-        /// route is what callers use.
-        /// </summary>
         [HttpPost("WriteDoubleHoldingRegisters")]
-        public async Task<IActionResult> WriteDoubletHoldingRegisters([FromBody] WriteDoubleHoldingRegistersRequest request)
+        public async Task<IActionResult> WriteDoubleHoldingRegisters([FromBody] WriteDoubleHoldingRegistersRequest request)
         {
             if (!ModelState.IsValid)
             {
@@ -557,11 +553,8 @@ namespace Modbus_API.Controllers
             return Ok(new { message = "Holding registers written successfully." });
         }
 
-        /// <summary>
-        /// The route is WriteLongHoldingRegisters, which the method name also spells differently.
-        /// </summary>
         [HttpPost("WriteLongHoldingRegisters")]
-        public async Task<IActionResult> WriteLongtHoldingRegisters([FromBody] WriteLongHoldingRegistersRequest request)
+        public async Task<IActionResult> WriteLongHoldingRegisters([FromBody] WriteLongHoldingRegistersRequest request)
         {
             if (!ModelState.IsValid)
             {
@@ -628,7 +621,7 @@ namespace Modbus_API.Controllers
         /// This endpoint writes coil states from the body's Values.
         /// </summary>
         [HttpPost("WriteCoils")]
-        public async Task<IActionResult> Writecoils([FromBody] WriteCoilsRequestModel request)
+        public async Task<IActionResult> WriteCoils([FromBody] WriteCoilsRequestModel request)
         {
             if (!ModelState.IsValid)
             {
