@@ -10,10 +10,8 @@ using System.Threading.Tasks;
 namespace Modbus_API.Controllers
 {
     /// <summary>
-    /// Every action requires the BasicAuthentication scheme. The attribute appears twice on this
-    /// class, and both instances name the same scheme.
+    /// Every action requires the BasicAuthentication scheme.
     /// </summary>
-    [Authorize(AuthenticationSchemes = "BasicAuthentication")]
     [ApiController]
     [Route("[controller]")]
     [Authorize(AuthenticationSchemes = "BasicAuthentication")]
