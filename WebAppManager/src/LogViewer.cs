@@ -35,7 +35,7 @@ public class LogViewer
         // Only names with exactly six digits after the prefix are kept, so the later year and
         // month split always has digits to read; descending order puts the newest month first.
         List<string> logFiles = Directory.GetFiles(_logsDirectory, "ModbusAPI_logs*.txt")
-                                         .Where(f => System.Text.RegularExpressions.Regex.IsMatch(Path.GetFileName(f), @"ModbusAPI_logs\d{6}\.txt"))
+                                         .Where(f => Regex.IsMatch(Path.GetFileName(f), @"ModbusAPI_logs\d{6}\.txt"))
                                          .OrderByDescending(f => f)
                                          .ToList();
 
@@ -45,7 +45,7 @@ public class LogViewer
         {
             string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(logFile);
             // A file named ModbusAPI_logs202405.txt shows as "Logs of 2024-05".
-            Match match = System.Text.RegularExpressions.Regex.Match(fileNameWithoutExtension, @"ModbusAPI_logs(\d{4})(\d{2})");
+            Match match = Regex.Match(fileNameWithoutExtension, @"ModbusAPI_logs(\d{4})(\d{2})");
             if (match.Success)
             {
                 string year = match.Groups[1].Value;
